@@ -1,3 +1,6 @@
+/// <summary>
+/// Excelの値の由来（セル/図形）
+/// </summary>
 public enum ExcelTextSource
 {
     /// <summary>Excel worksheet cell</summary>

@@ -1,5 +1,6 @@
 using Avalonia.Controls;
 using Avalonia.Interactivity;
+using Avalonia.Platform.Storage;
 using System.Diagnostics;
 using System.IO;
 using System.Text.Json;

@@ -30,3 +30,14 @@ class Program
             .WithInterFont()
             .LogToTrace();
 }
+
+internal enum ExitCode
+{
+    /// <summary>
+    /// Only zero means success; nonzero values distinguish failure kinds.
+    /// </summary>
+    Success = 0,
+    InvalidArguments = 1,
+    RuntimeError = 2,
+    FolderNotFound = 3
+}
