@@ -185,13 +185,12 @@ public class WindowTests : IDisposable
         var window = Open();
         var settings = new SettingsWindow(window._settings.ThemeName);
         _ = settings.ShowDialog(window);
-
-        settings.ThemeBox.SelectedItem = "Sakura";
-        Click(settings.GetLogicalDescendants().OfType<Button>().Single());
-        window.ApplyTheme("Unknown");
-
         try
         {
+            settings.ThemeBox.SelectedItem = "Sakura";
+            Click(settings.GetLogicalDescendants().OfType<Button>().Single());
+            window.ApplyTheme("Unknown");
+
             Assert.Equal(new[] { "avares://XlsxSearch/Theme/ThemeSakura.axaml" }, ThemeIncludes());
             Assert.Equal(Color.Parse("#FFE4EC"), ((ISolidColorBrush)window.Background!).Color);
             Assert.Contains("\"Sakura\"", File.ReadAllText(SettingsFile));

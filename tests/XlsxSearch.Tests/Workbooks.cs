@@ -28,9 +28,9 @@ internal static class Workbooks
             using var w = new StreamWriter(zip.CreateEntry(name).Open());
             w.Write(xml);
         }
-        string Rels(string type, string target) =>
-            $"<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\"><Relationship Id=\"rId1\" Type=\"{Rel}/{type}\" Target=\"{target}\"/>"
-            + (type == "worksheet" ? $"<Relationship Id=\"rId2\" Type=\"{Rel}/sharedStrings\" Target=\"sharedStrings.xml\"/>" : "")
+        string Rels(params (string Type, string Target)[] rels) =>
+            "<Relationships xmlns=\"http://schemas.openxmlformats.org/package/2006/relationships\">"
+            + string.Concat(rels.Select((r, i) => $"<Relationship Id=\"rId{i + 1}\" Type=\"{Rel}/{r.Type}\" Target=\"{r.Target}\"/>"))
             + "</Relationships>";
 
         Part("[Content_Types].xml",
@@ -40,10 +40,10 @@ internal static class Workbooks
             + $"<Override PartName=\"/xl/worksheets/sheet1.xml\" ContentType=\"{Ct}spreadsheetml.worksheet+xml\"/>"
             + $"<Override PartName=\"/xl/sharedStrings.xml\" ContentType=\"{Ct}spreadsheetml.sharedStrings+xml\"/>"
             + $"<Override PartName=\"/xl/drawings/drawing1.xml\" ContentType=\"{Ct}drawing+xml\"/></Types>");
-        Part("_rels/.rels", Rels("officeDocument", "xl/workbook.xml"));
+        Part("_rels/.rels", Rels(("officeDocument", "xl/workbook.xml")));
         Part("xl/workbook.xml",
             $"<workbook xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\" xmlns:r=\"{Rel}\"><sheets><sheet name=\"Fruit\" sheetId=\"1\" r:id=\"rId1\"/></sheets></workbook>");
-        Part("xl/_rels/workbook.xml.rels", Rels("worksheet", "worksheets/sheet1.xml"));
+        Part("xl/_rels/workbook.xml.rels", Rels(("worksheet", "worksheets/sheet1.xml"), ("sharedStrings", "sharedStrings.xml")));
         Part("xl/sharedStrings.xml",
             "<sst xmlns=\"http://schemas.openxmlformats.org/spreadsheetml/2006/main\"><si><t>Green Apple</t></si><si><t>banana</t></si></sst>");
         Part("xl/worksheets/sheet1.xml",
@@ -51,7 +51,7 @@ internal static class Workbooks
             + "<c r=\"A1\" t=\"s\"><v>0</v></c><c r=\"B1\" t=\"s\"><v>1</v></c><c r=\"C1\" t=\"inlineStr\"><is><t>APPLE pie</t></is></c>"
             + "<c r=\"D1\"><v>42</v></c><c r=\"E1\" t=\"b\"><v>1</v></c><c r=\"F1\"><f>CONCAT(\"apple\",A1)</f><v>appleGreen Apple</v></c>"
             + "</row></sheetData><drawing r:id=\"rId1\"/></worksheet>");
-        Part("xl/worksheets/_rels/sheet1.xml.rels", Rels("drawing", "../drawings/drawing1.xml"));
+        Part("xl/worksheets/_rels/sheet1.xml.rels", Rels(("drawing", "../drawings/drawing1.xml")));
         Part("xl/drawings/drawing1.xml",
             "<xdr:wsDr xmlns:xdr=\"http://schemas.openxmlformats.org/drawingml/2006/spreadsheetDrawing\" xmlns:a=\"http://schemas.openxmlformats.org/drawingml/2006/main\">"
             + "<xdr:twoCellAnchor><xdr:from><xdr:col>0</xdr:col><xdr:colOff>0</xdr:colOff><xdr:row>2</xdr:row><xdr:rowOff>0</xdr:rowOff></xdr:from>"
