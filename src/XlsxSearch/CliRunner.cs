@@ -20,7 +20,7 @@ namespace XlsxSearch
             if (args.Length < 3)
             {
                 PrintUsage();
-                return 1;
+                return (int)ExitCode.InvalidArguments;
             }
 
             var folder = args[1];
@@ -30,14 +30,14 @@ namespace XlsxSearch
             {
                 Console.Error.WriteLine(
                     "Keyword must not be empty.");
-                return 1;
+                return (int)ExitCode.InvalidArguments;
             }
 
             if (!Directory.Exists(folder))
             {
                 Console.Error.WriteLine(
                     $"Folder not found: {folder}");
-                return 3;
+                return (int)ExitCode.FolderNotFound;
             }
 
             try
@@ -90,13 +90,13 @@ namespace XlsxSearch
                     }
                 }
 
-                return 0;
+                return (int)ExitCode.Success;
             }
             catch (Exception ex)
             {
                 Console.Error.WriteLine(
                     $"Fatal error: {ex.Message}");
-                return 2;
+                return (int)ExitCode.RuntimeError;
             }
         }
 
