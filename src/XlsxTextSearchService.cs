@@ -74,7 +74,6 @@ public static class XlsxTextSearchService
         string keyword)
     {
         var results = new List<ExcelTextHitDto>();
-        var fileName = excelPath;
 
         using var document =
             SpreadsheetDocument.Open(excelPath, false);
@@ -102,14 +101,14 @@ public static class XlsxTextSearchService
                 SearchCells(
                     workbookPart,
                     worksheetPart,
-                    fileName,
+                    excelPath,
                     sheetName,
                     keyword,
                     results);
 
                 SearchShapes(
                     worksheetPart,
-                    fileName,
+                    excelPath,
                     sheetName,
                     keyword,
                     results);
@@ -117,7 +116,7 @@ public static class XlsxTextSearchService
             catch (Exception ex)
             {
                 results.Add(new ExcelTextHitDto(
-                    FilePath: fileName,
+                    FilePath: excelPath,
                     SheetName: sheet.Name?.Value,
                     Text: null,
                     Source: null,

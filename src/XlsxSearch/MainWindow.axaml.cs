@@ -56,11 +56,9 @@ public partial class MainWindow : Window
         }
         else
         {
-            var user =
-            Environment.GetFolderPath(
-                Environment.SpecialFolder.UserProfile);
-
-            FolderBox.Text = user;
+            FolderBox.Text =
+                Environment.GetFolderPath(
+                    Environment.SpecialFolder.UserProfile);
         }
 
     }
